@@ -1109,9 +1109,9 @@ namespace PNGAnalyzer
 
                 jsonresult += Convert.ToChar(wch);
             }
-            // The fixed heading lets the prompt splitter find the same "parameters" label it
+            // The fixed heading lets the prompt splitter find the same "parameters:" label it
             // expects from PNG text chunks.
-            jsonresult = "parameters\r\n" + jsonresult;
+            jsonresult = "parameters:\n" + jsonresult;
 
             return jsonresult;
         }
