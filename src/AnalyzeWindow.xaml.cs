@@ -69,9 +69,8 @@ namespace PNGAnalyzer
 
         /// <summary>
         /// Puts the text between pStart and pEnd into tb. With disp true the start marker itself is
-        /// kept in the output. pEnd is searched from the start of buf, not after pStart, so an end
-        /// marker that appears earlier, or at the same place, returns false and leaves tb
-        /// unchanged.
+        /// kept in the output. pEnd is searched from the section's start on, so an end marker right
+        /// at the start, or none, returns false and leaves tb unchanged.
         /// </summary>
         private bool SetSubstringParameter(string buf, string pStart, string pEnd, TextBox tb, bool disp)
         {
@@ -85,7 +84,7 @@ namespace PNGAnalyzer
             {
                 n2 += pStart.Length;
             }
-            int n3 = buf.IndexOf(pEnd, StringComparison.OrdinalIgnoreCase);
+            int n3 = buf.IndexOf(pEnd, n2, StringComparison.OrdinalIgnoreCase);
             // The check n3 <= n2 also rejects an empty section, where the end marker directly
             // follows the start marker.
             if (n3<=n2)
