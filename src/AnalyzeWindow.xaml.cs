@@ -147,6 +147,34 @@ namespace PNGAnalyzer
             SetSubstringParameter(buf, parameter.button3_Env, parameter.button3_EnvEnd, TextBoxEnv, parameter.button3_EnvDisp);
             return rc;
         }
+        private bool Button4Check(string buf)
+        {
+            bool rc = false;
+            SetOption(parameter.button4_Env, parameter.button4_Parameter, parameter.button4_Negative, parameter.button4_Caption);
+            this.TextBoxNegative.Text = this.TextBoxEnv.Text = this.TextBoxPrompt.Text = string.Empty;
+            rc = SetSubstringParameter(buf, parameter.button4_Parameter, parameter.button4_ParameterEnd, TextBoxPrompt, false);
+            if (!rc)
+            {
+                return false;
+            }
+            SetSubstringParameter(buf, parameter.button4_Negative, parameter.button4_NegativeEnd, TextBoxNegative, false);
+            SetSubstringParameter(buf, parameter.button4_Env, parameter.button4_EnvEnd, TextBoxEnv, parameter.button4_EnvDisp);
+            return rc;
+        }
+        private bool Button5Check(string buf)
+        {
+            bool rc = false;
+            SetOption(parameter.button5_Env, parameter.button5_Parameter, parameter.button5_Negative, parameter.button5_Caption);
+            this.TextBoxNegative.Text = this.TextBoxEnv.Text = this.TextBoxPrompt.Text = string.Empty;
+            rc = SetSubstringParameter(buf, parameter.button5_Parameter, parameter.button5_ParameterEnd, TextBoxPrompt, false);
+            if (!rc)
+            {
+                return false;
+            }
+            SetSubstringParameter(buf, parameter.button5_Negative, parameter.button5_NegativeEnd, TextBoxNegative, false);
+            SetSubstringParameter(buf, parameter.button5_Env, parameter.button5_EnvEnd, TextBoxEnv, parameter.button5_EnvDisp);
+            return rc;
+        }
         /// <summary>
         /// Tries presets 1 to 3 in order and stops at the first whose prompt markers match. Presets
         /// 4 and 5 never take part. The result is false only for an empty prompt; when no preset
@@ -193,32 +221,38 @@ namespace PNGAnalyzer
             LabelOption.Content = b1Text.Replace("\n","\\n");
         }
         /// <summary>
-        /// Only this button reruns extraction; buttons 2 to 5 just show their preset's markers.
-        /// parameter is null until AutoCheck has run, so a click before that throws.
+        /// Each button reruns extraction with its preset, then adds the result to the label that
+        /// SetOption has just set. parameter is null until AutoCheck has run, so a click before
+        /// that throws.
         /// </summary>
         private void Button1_Click(object sender, RoutedEventArgs e)
         {
-            LabelOption.Content += Button1Check(orgPrompt) ? "(true)" : "(false)";
+            bool rc = Button1Check(orgPrompt);
+            LabelOption.Content += rc ? "(true)" : "(false)";
         }
 
         private void Button2_Click(object sender, RoutedEventArgs e)
         {
-            SetOption(parameter.button2_Env, parameter.button2_Parameter, parameter.button2_Negative, parameter.button2_Caption);
+            bool rc = Button2Check(orgPrompt);
+            LabelOption.Content += rc ? "(true)" : "(false)";
         }
 
         private void Button3_Click(object sender, RoutedEventArgs e)
         {
-            SetOption(parameter.button3_Env, parameter.button3_Parameter, parameter.button3_Negative, parameter.button3_Caption);
+            bool rc = Button3Check(orgPrompt);
+            LabelOption.Content += rc ? "(true)" : "(false)";
         }
         private void Button4_Click(object sender, RoutedEventArgs e)
         {
-            SetOption(parameter.button4_Env, parameter.button4_Parameter, parameter.button4_Negative, parameter.button4_Caption);
+            bool rc = Button4Check(orgPrompt);
+            LabelOption.Content += rc ? "(true)" : "(false)";
 
         }
 
         private void Button5_Click(object sender, RoutedEventArgs e)
         {
-            SetOption(parameter.button5_Env, parameter.button5_Parameter, parameter.button5_Negative, parameter.button5_Caption);
+            bool rc = Button5Check(orgPrompt);
+            LabelOption.Content += rc ? "(true)" : "(false)";
         }
 
         /// <summary>
