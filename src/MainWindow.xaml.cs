@@ -574,7 +574,7 @@ namespace PNGAnalyzer
                     }
                 }
                 else
-                if (Settings.Instance.IsAutoSave == true)
+                if (CheckBoxAutoLogSave.IsChecked == true)
                 {
                     if (SavePngInfo(onefile) == true)
                     {
