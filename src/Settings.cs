@@ -220,23 +220,22 @@ namespace PNGAnalyzer
         }
 
         /// <summary>
-        /// ".exe" is a regex here, so the dot matches any character. Every match in the full path
-        /// is replaced, not only the extension.
+        /// Replaces only the ".exe" extension at the end of the path, in any case.
         /// </summary>
         public static String GetConfigFilePath()
         {
-            return Regex.Replace( Assembly.GetEntryAssembly( ).Location, ".exe", ".xml", RegexOptions.IgnoreCase );
+            return Regex.Replace( Assembly.GetEntryAssembly( ).Location, @"\.exe$", ".xml", RegexOptions.IgnoreCase );
         }
         public static String GetOldConfigFilePath()
         {
-            return Regex.Replace( Assembly.GetEntryAssembly( ).Location, ".exe", ".old", RegexOptions.IgnoreCase );
+            return Regex.Replace( Assembly.GetEntryAssembly( ).Location, @"\.exe$", ".old", RegexOptions.IgnoreCase );
         }
 
 
         public static string GetBakConfigFilePath( int i )
         {
 
-            return Regex.Replace( Assembly.GetEntryAssembly( ).Location, ".exe", ".old" + i.ToString(), RegexOptions.IgnoreCase );
+            return Regex.Replace( Assembly.GetEntryAssembly( ).Location, @"\.exe$", ".old" + i.ToString(), RegexOptions.IgnoreCase );
         }
 
         /// <summary>
