@@ -1412,8 +1412,7 @@ namespace PNGAnalyzer
                 using (Stream imageStreamSource = new FileStream(PNGFilename, FileMode.Open, FileAccess.Read, FileShare.Read))
                 {
                     // Decoding here confirms the file is a readable PNG with metadata before the
-                    // raw bytes are scanned; only IOException is caught, so other decoder errors
-                    // reach the caller.
+                    // raw bytes are scanned; a read or decoder error returns false.
                     PngBitmapDecoder decoder = new PngBitmapDecoder(imageStreamSource, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default);
                     if (decoder.CodecInfo.FileExtensions.Contains("png") == false)
                     {
@@ -1438,7 +1437,7 @@ namespace PNGAnalyzer
                     }
                 }
             }
-            catch (IOException)
+            catch (Exception)
             {
                 WriteLog("Access Error: " + PNGFilename);
                 return false;
@@ -1563,7 +1562,7 @@ namespace PNGAnalyzer
 					}
 				}
 			}
-			catch (IOException)
+			catch (Exception)
 			{
 				return false;
 			}
