@@ -771,7 +771,7 @@ namespace PNGAnalyzer
                         if (char.ToLower((char)buf[startPos + i]) != cs[i])
                             break;
                     }
-                    if (i >= findString.Length - 1)
+                    if (i >= findString.Length)
                     {
                         fileFindPos = startPos + findString.Length + 1;
                         tagText = tag;
@@ -811,7 +811,7 @@ namespace PNGAnalyzer
                     if (char.ToLower((char)buf[idx + i]) != tagChar[i])
                         break;
                 }
-                if (i >= tag.Length - 1)
+                if (i >= tag.Length)
                 {
                     result = idx + tag.Length + 1;
                     break;
@@ -855,7 +855,7 @@ namespace PNGAnalyzer
                         if (buf[idx + i] != cs[i])
                             break;
                     }
-                    if (i >= cs.Length - 1)
+                    if (i >= cs.Length)
                     {
                         fileFindPos = idx + cs.Length;
                         break;
