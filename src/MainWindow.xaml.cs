@@ -933,9 +933,9 @@ namespace PNGAnalyzer
         {
             string result = string.Empty;
 
-            // The byte offset 8 before the IDAT name; text ending at or beyond this point gets
-            // extra trimming below. If IDAT is absent this is -9, so every terminator counts as
-            // past it.
+            // The byte offset 8 before the IDAT name; text ending in the 8 bytes from this point
+            // on gets extra trimming below. If IDAT is absent this is -9, so no terminator falls
+            // there.
             int eofTagPos = GetIndexOf_IDAT(buf) - 8;
 
             // Checks at least DEF_BUFF_MAX_SIZE bytes, or the whole buffer when it is larger.
@@ -1020,7 +1020,7 @@ namespace PNGAnalyzer
                             if (buff == 0)
                             {
                                 // Text reaching the IDAT area has extra trailing bytes to remove.
-                                if (eofTagPos <= pos)
+                                if (eofTagPos <= pos && pos < eofTagPos + 8)
                                 {
                                     for (; pos < eofTagPos + 8; pos++)
                                     {
