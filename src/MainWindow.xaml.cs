@@ -217,6 +217,8 @@ namespace PNGAnalyzer
             }
             catch
             {
+                // Not saved: the defaults stay in use, with real newlines as a load would give.
+                SetTagSeparator(this.separator);
             }
 
         }
@@ -290,10 +292,11 @@ namespace PNGAnalyzer
             try
             {
                 var serializer = new System.Xml.Serialization.XmlSerializer(typeof(SaveTagSeparator));
-                var reader = new System.IO.StreamReader(fPath, new UTF8Encoding(false));
-                var newobj = (SaveTagSeparator)serializer.Deserialize(reader);
-                reader.Close();
-                SetTagSeparator(newobj);
+                using (var reader = new System.IO.StreamReader(fPath, new UTF8Encoding(false)))
+                {
+                    var newobj = (SaveTagSeparator)serializer.Deserialize(reader);
+                    SetTagSeparator(newobj);
+                }
                 ret = true;
             }
             catch
