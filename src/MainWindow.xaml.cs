@@ -1134,23 +1134,30 @@ namespace PNGAnalyzer
             });
         }
 
+        [System.Runtime.InteropServices.DllImport("gdi32.dll")]
+        private static extern bool DeleteObject(IntPtr hObject);
+
         private void UpdatePreviewImageWebP(string fileName)
         {
             try
             {
                 // Decodes WebP through ImageProcessor, then converts it to a WPF source via an
                 // HBITMAP, since the WPF decoders are not used for this format here.
-                using (var image = (System.Drawing.Bitmap)new ImageProcessor.Plugins.WebP.Imaging.Formats.WebPFormat().Load(new FileStream(fileName, FileMode.Open, FileAccess.Read)))
+                using (var fs = new FileStream(fileName, FileMode.Open, FileAccess.Read))
+                using (var image = (System.Drawing.Bitmap)new ImageProcessor.Plugins.WebP.Imaging.Formats.WebPFormat().Load(fs))
                 {
                     // https://stackoverflow.com/questions/1806078/creating-a-bitmapimage-from-images-byte-array
                     int w = image.Width;
                     int h = image.Height;
 
+                    IntPtr hBitmap = image.GetHbitmap();
                     var src = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(
-                                    image.GetHbitmap(),
+                                    hBitmap,
                                     IntPtr.Zero,
                                     Int32Rect.Empty,
                                     BitmapSizeOptions.FromEmptyOptions());
+                    // The source holds its own copy, so the GDI bitmap is released here.
+                    DeleteObject(hBitmap);
 
                     this.bmpsrc = src;
 
