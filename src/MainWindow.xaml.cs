@@ -52,7 +52,8 @@ namespace PNGAnalyzer
         private SaveTagSeparator separator = new SaveTagSeparator();
 
         private BitmapSource bmpsrc = null;
-        private byte[] eofChar = new byte[4] { 0xff, 0xc0, 0x00, 0x11 };
+        // The DQT segment that follows the EXIF block ends the JPEG comment text.
+        private byte[] eofChar = new byte[4] { 0xff, 0xdb, 0x00, 0x43 };
 
         private const int BUFFER_SIZE_1024 = 1024;
       	private const int BUFFER_PAD_32 = 32;
@@ -1112,9 +1113,9 @@ namespace PNGAnalyzer
 
                 jsonresult += Convert.ToChar(wch);
             }
-            // The fixed heading lets the prompt splitter find the same "parameters:" label it
-            // expects from PNG text chunks.
-            jsonresult = "parameters:\n" + jsonresult;
+            // The fixed heading and the closing blank line let the prompt splitter find the same
+            // "parameters:" label and end of text it expects from PNG text chunks.
+            jsonresult = "parameters:\n" + jsonresult + "\n\n";
 
             return jsonresult;
         }
