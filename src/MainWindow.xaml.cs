@@ -558,6 +558,7 @@ namespace PNGAnalyzer
                 }
                 WriteLog("The first file is not a PNG file");
 				this.PNG_Info.Text = "";
+				orgFullText = string.Empty;
 				return;
 			}
 
@@ -1284,6 +1285,8 @@ namespace PNGAnalyzer
             }
 
             PNG_Info.Text = "[Read PNG Info: " + PNGFilename + "]\r\nWait... \r\n";
+            // Cleared so Analyze never splits the text of the previous file.
+            orgFullText = string.Empty;
 
 			// Set when the file starts with a JFIF block that also carries a UNICODE tag; the text
 			// is then read as two-byte characters instead of from PNG chunks.
@@ -1742,8 +1745,8 @@ namespace PNGAnalyzer
 
         private void AnalyzeForm()
         {
-            // orgFullText is set only by a successful extraction, so empty text means no file was
-            // parsed.
+            // orgFullText is set only by a successful extraction and cleared when another file is
+            // opened, so empty text means the file shown was not parsed.
             if (orgFullText == string.Empty)
             {
                 WriteLog("PNG image information is missing");
