@@ -32,8 +32,8 @@ namespace PNGAnalyzer
 
         /// <summary>
         /// Returns the offset just past the first case-insensitive match of defText in buf plus one
-        /// separator byte, or -1. Example: "abc" matched at 10 gives 14. The inner loop reads buf[i
-        /// + j] with no bound on i + j, so a partial match near the end of buf indexes past it.
+        /// separator byte, or -1. Example: "abc" matched at 10 gives 14. An empty defText never
+        /// matches.
         /// </summary>
         private int CheckParameter(byte[] buf, string defText)
         {
@@ -41,7 +41,7 @@ namespace PNGAnalyzer
             string text = defText.ToLower();
             char[] chText = text.ToCharArray();
 
-            for (int i = 0; i < buf.Length; i++)
+            for (int i = 0; i + text.Length <= buf.Length; i++)
             {
                 int j = 0;
 
@@ -54,9 +54,7 @@ namespace PNGAnalyzer
                     }
                 }
 
-                // The test is j >= text.Length - 1, so a run that matches all but the final
-                // character also counts as found, and an empty defText matches at offset 0.
-                if (j >= text.Length-1)
+                if (text.Length > 0 && j >= text.Length)
                 {
                     // 見つかった
                     rc = (i + text.Length+ 1);
@@ -257,10 +255,14 @@ namespace PNGAnalyzer
 
         /// <summary>
         /// Uses the Windows Forms clipboard, which needs the STA thread that Main sets up. SetText
-        /// throws on an empty string, so copying an empty box fails.
+        /// throws on an empty string, so an empty box is not copied.
         /// </summary>
         private void CopyClipBoard(string text)
         {
+            if (text == string.Empty)
+            {
+                return;
+            }
             System.Windows.Forms.Clipboard.SetText(text);
         }
         private void ButtonCopyEnv_Click(object sender, RoutedEventArgs e)

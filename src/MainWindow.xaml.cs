@@ -673,6 +673,11 @@ namespace PNGAnalyzer
 
         private void CopyClipBoard()
         {
+            // SetText throws on an empty string, so an empty info box is not copied.
+            if (this.PNG_Info.Text == string.Empty)
+            {
+                return;
+            }
             System.Windows.Forms.Clipboard.SetText(this.PNG_Info.Text);
             WriteLog("Copied to clipboard");
 
