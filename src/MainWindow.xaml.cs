@@ -776,7 +776,7 @@ namespace PNGAnalyzer
                     var cs = findString.ToCharArray();
                     //　文字列比較
                     int i = 0;
-                    for (; i < findString.Length; i++)
+                    for (; i < findString.Length && startPos + i < buf.Length; i++)
                     {
                         if (char.ToLower((char)buf[startPos + i]) != cs[i])
                             break;
@@ -816,7 +816,7 @@ namespace PNGAnalyzer
                 var tagChar = tag.ToCharArray();
                 //　文字列比較
                 int i = 0;
-                for (; i < tag.Length; i++)
+                for (; i < tag.Length && idx + i < buf.Length; i++)
                 {
                     if (char.ToLower((char)buf[idx + i]) != tagChar[i])
                         break;
