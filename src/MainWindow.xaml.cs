@@ -571,7 +571,6 @@ namespace PNGAnalyzer
                 // tried for display instead.
                 if (saveCount == 0)
                 {
-                    var ext = Path.GetExtension(onefile).ToLower();
                     if (UpdatePngInfo(onefile) == true)
                     {
                         TextBoxPNGName.Text = onefile;
@@ -769,7 +768,6 @@ namespace PNGAnalyzer
                 // Example: "tEXt" + "Parameters" gives "textparameters" after lowering.
                 string findString = defText + tag;
                 findString = findString.ToLower();
-                int captionLen = findString.Length;
                 // Starts at BUFFER_PAD_32 so the PNG signature and header chunk are not scanned.
                 for (int startPos = BUFFER_PAD_32; startPos < bufsize; startPos++)
                 {
@@ -809,7 +807,6 @@ namespace PNGAnalyzer
             tagText = string.Empty;
 
             tag = tag.ToLower();
-            int tagLen = tag.Length;
 
             for (int idx = 0; idx < bufsize; ++idx)
             {
@@ -1097,12 +1094,7 @@ namespace PNGAnalyzer
                 return string.Empty;
             }
             
-            // Sized to the byte span between the start and the end marker; each output character
-            // consumes two bytes, so the span covers twice as many bytes as the resulting text has
-            // characters.
-            byte[] jsoninitiator = new byte[endPos - startPos];
-
-            string jsonresult = string.Empty;
+            string result = string.Empty;
 
             // Reads two bytes per character, high byte first, so the loop index advances twice per
             // pass: once inside the body and once in the header. Example: bytes 0x00 0x41 combine
@@ -1117,13 +1109,13 @@ namespace PNGAnalyzer
 
                 wch += buf[startPos + cp];
 
-                jsonresult += Convert.ToChar(wch);
+                result += Convert.ToChar(wch);
             }
             // The fixed heading and the closing blank line let the prompt splitter find the same
             // "parameters:" label and end of text it expects from PNG text chunks.
-            jsonresult = "parameters:\n" + jsonresult + "\n\n";
+            result = "parameters:\n" + result + "\n\n";
 
-            return jsonresult;
+            return result;
         }
 
         private async Task<System.Drawing.Bitmap> WebPToStream(System.Drawing.Bitmap thumbFrame)
@@ -1154,9 +1146,6 @@ namespace PNGAnalyzer
                 using (var image = (System.Drawing.Bitmap)new ImageProcessor.Plugins.WebP.Imaging.Formats.WebPFormat().Load(fs))
                 {
                     // https://stackoverflow.com/questions/1806078/creating-a-bitmapimage-from-images-byte-array
-                    int w = image.Width;
-                    int h = image.Height;
-
                     IntPtr hBitmap = image.GetHbitmap();
                     var src = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(
                                     hBitmap,
