@@ -1354,9 +1354,9 @@ namespace PNGAnalyzer
                 var stLen = (int)st.Length;
                 // Only the first 0xffff bytes are read, which is the range the Unicode end search
                 // covers anyway.
-                if (stLen > 0xffff)
+                if (stLen > DEF_BUFF_MAX_SIZE)
                 {
-                    stLen = 0xffff;
+                    stLen = DEF_BUFF_MAX_SIZE;
                 }
                 byte[] buf = new byte[stLen];
                 int sz, fsz = stLen;
