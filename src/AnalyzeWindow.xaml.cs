@@ -215,8 +215,8 @@ namespace PNGAnalyzer
                 LabelOption.Content = "Option: none";
                 return;
             }
-            var b1Text = "Option: -e:[" + env + "] -p:[" + prompt + "] -n:[" + ng + "] (" + cap + ")";
-            LabelOption.Content = b1Text.Replace("\n","\\n");
+            var optionText = "Option: -e:[" + env + "] -p:[" + prompt + "] -n:[" + ng + "] (" + cap + ")";
+            LabelOption.Content = optionText.Replace("\n","\\n");
         }
         /// <summary>
         /// Each button reruns extraction with its preset, then adds the result to the label that
