@@ -122,7 +122,7 @@ namespace PNGAnalyzer
             FileVersionInfo fileVer = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location);
             string title_text = fileVer.ProductName + " ver " + fileVer.FileVersion;
             WriteLog(title_text);
-            Settings.Instance.Version = (title_text);
+            Settings.Instance.Version = title_text;
         }
 
         /// <summary>
@@ -387,13 +387,11 @@ namespace PNGAnalyzer
                 CheckTagList.Add(arg);
             }
 
-            string work1 = "check tag count: ";
-            int tagCount = this.CheckTagList.Count;
-            WriteLog(work1 + tagCount);
+            WriteLog("check tag count: " + this.CheckTagList.Count);
 
             FileVersionInfo fileVer = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location);
             string title_text = fileVer.ProductName + " ver " + fileVer.FileVersion;
-            Settings.Instance.Version = (title_text);
+            Settings.Instance.Version = title_text;
 
             return true;
         }
@@ -592,7 +590,7 @@ namespace PNGAnalyzer
                 }
             }
 
-            if (saveCount > 0 && saveCount >= 2)
+            if (saveCount >= 2)
             {
                 WriteLog("Display one of the first PNG files. (*Save prompt " + saveCount + "/ PNG " + pngs.Count + "/ Drag&Drop " + fname.Length + ")");
             }
