@@ -120,7 +120,7 @@ namespace PNGAnalyzer
                 }
                 else if (value > 32)
                 {
-                    value = 32;  // 32
+                    value = 32;
                 }
                 _CheckHeaderSkipByte = value;
             }
@@ -157,7 +157,7 @@ namespace PNGAnalyzer
                 }
                 else if (value > 65535)
                 {
-                    value = 65535;  // 65535
+                    value = 65535;
                 }
                 _CheckMaxParametersByte = value;
             }
