@@ -5,7 +5,7 @@ using Xunit;
 namespace PNGAnalyzer.Tests
 {
     /// <summary>
-    /// The settings job: start-up reads PNGAnalyzer.xml beside the exe, closing writes it. Here
+    /// Start-up reads PNGAnalyzer.xml beside the exe, closing writes it. Here
     /// the file lies beside the test host, which is the entry assembly.
     /// </summary>
     public class SettingsTests : IDisposable
