@@ -1311,8 +1311,7 @@ namespace PNGAnalyzer
                     else
                     {
 
-						string err = "Parameters not found. Some JFIFs PNG are not supported.";
-						WriteLog(err);
+						WriteLog("Parameters not found. Some JFIFs PNG are not supported.");
 						PNG_Info.Text += "\r\nParameters not found.\r\n Some JFIFs PNG are not supported.";
                         return false;
                     }
